@@ -389,10 +389,9 @@ namespace WebsiteHandler
             vImages = new SortedDictionary<int, List<CombineImage>>();
             foreach (string lFile in lFiles)
             {
-                // The name is the text after the last backslash, which assumes Windows-style
-                // separators.
+                // The name is the file name alone, whatever the platform's separator.
                 lImage = new CombineImage(0, 0, GetImageFromFile(lFile),
-                    lFile.Substring(lFile.LastIndexOf('\\') + 1, lFile.Length - lFile.LastIndexOf('\\') - 1), lFile);
+                    Path.GetFileName(lFile), lFile);
 
                 if (!vImages.ContainsKey(lImage.IMG.Height))
                 {
