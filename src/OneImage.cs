@@ -194,6 +194,9 @@ namespace WebsiteHandler
             StreamReader lReader = null;
             string lOutputCSS = string.Empty;
             
+            vCanvasWidth = 0;
+            vCanvasHeight = 0;
+
             try
             {
                 // Canvas width is the widest row and height is the sum of row heights. Example:
