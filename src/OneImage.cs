@@ -511,7 +511,9 @@ namespace WebsiteHandler
             }
             finally
             {
-                if (lStream != null)
+                // GDI+ may read the stream for as long as the image lives, so it is closed here
+                // only when no image was made from it.
+                if (lStream != null && lImage == null)
                 {
                     lStream.Close();
                     lStream.Dispose();
