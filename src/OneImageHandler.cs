@@ -116,10 +116,10 @@ namespace WebsiteHandler
                 lDoc = new XmlDocument();
                 lDoc.LoadXml(vOneImageXML);
 
-                // The autorefresh attribute sits on the section root. If its value does not parse
-                // as a boolean, TryParse leaves false, so the module falls back to a one-time
-                // build.
-                bool.TryParse(lDoc.FirstChild.Attributes["autorefresh"].Value, out lAutoRefresh);
+                // The autorefresh attribute sits on the section root. If it is missing or its value
+                // does not parse as a boolean, TryParse leaves false, so the module falls back to a
+                // one-time build.
+                bool.TryParse(lDoc.FirstChild.Attributes["autorefresh"]?.Value, out lAutoRefresh);
 
                 if (lAutoRefresh)
                 {
@@ -134,7 +134,7 @@ namespace WebsiteHandler
 
         /// <summary>
         /// Builds each existing folder's sprite once without watching. Nodes whose imagedirectory
-        /// does not exist are skipped silently.
+        /// does not exist are skipped silently, and so are comments.
         /// </summary>
         private void LoadOnce(XmlNodeList _Nodes)
         {
@@ -143,7 +143,7 @@ namespace WebsiteHandler
 
             foreach (XmlNode lNode in _Nodes)
             {
-                if (Directory.Exists(lNode.Attributes["imagedirectory"].Value))
+                if (lNode.NodeType == XmlNodeType.Element && Directory.Exists(lNode.Attributes["imagedirectory"].Value))
                 {
 
                     lItem = new OneImageConfigItem(lNode.Attributes["imagedirectory"].Value, lNode.Attributes["outputimagepath"].Value, lNode.Attributes["outputcsspath"].Value, lNode.Attributes["outputimagewebpath"].Value);
@@ -172,7 +172,7 @@ namespace WebsiteHandler
             {
                 // Watchers and config items share the same key, lWatcher.Path, which is how
                 // Watcher_Changed finds the item for an event.
-                if (Directory.Exists(lNode.Attributes["imagedirectory"].Value))
+                if (lNode.NodeType == XmlNodeType.Element && Directory.Exists(lNode.Attributes["imagedirectory"].Value))
                 {
 
                     lWatcher = new FileSystemWatcher(lNode.Attributes["imagedirectory"].Value);

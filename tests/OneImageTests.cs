@@ -132,7 +132,7 @@ namespace WebsiteHandler.Tests
 
         /// <summary>
         /// The test project's App.config holds the oneimage section, with paths relative to the
-        /// working folder.
+        /// working folder, no autorefresh attribute and a comment among its nodes.
         /// </summary>
         [Fact]
         public void Init_BuildsASpriteForEachConfiguredFolderThatExists()
