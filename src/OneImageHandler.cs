@@ -19,6 +19,9 @@ namespace WebsiteHandler
         private FileSystemWatcher vWebConfigWatcher;
         private Dictionary<string, FileSystemWatcher> vWatchers;
         private Dictionary<string, OneImageConfigItem> vConfigItems;
+        // Every instance of the module watches the same folders and writes the same files, so
+        // rebuilds and reloads take this lock one at a time.
+        private static readonly object vRebuildLock = new object();
 
         public string OneImageXML
         {
@@ -219,35 +222,47 @@ namespace WebsiteHandler
         /// </summary>
         private void WebConfigWatcher_Changed(object sender, FileSystemEventArgs e)
         {
-            WebConfigWatcher.EnableRaisingEvents = false;
-
-            // The comparison is on the raw section text, so any textual change to the section,
-            // even whitespace, triggers a full rebuild.
-            if (vOneImageXML != (string)ConfigurationManager.GetSection("oneimage"))
+            lock (vRebuildLock)
             {
-                vOneImageXML = (string)ConfigurationManager.GetSection("oneimage");
-
-                foreach (FileSystemWatcher lWatcher in vWatchers.Values)
+                // An event that waited while a reload let this watcher go is ignored.
+                if (sender != WebConfigWatcher)
                 {
-                    lWatcher.Dispose();
+                    return;
                 }
 
-                vWatchers.Clear();
+                WebConfigWatcher.EnableRaisingEvents = false;
 
-                // The old web.config watcher is disposed because Init creates a new one when
-                // autorefresh is still on.
-                WebConfigWatcher.Dispose();
-                vConfigItems.Clear();
+                // The comparison is on the raw section text, so any textual change to the section,
+                // even whitespace, triggers a full rebuild.
+                if (vOneImageXML != (string)ConfigurationManager.GetSection("oneimage"))
+                {
+                    vOneImageXML = (string)ConfigurationManager.GetSection("oneimage");
 
-                // Must be cleared before Init, otherwise the guard at the top of Init returns
-                // without rebuilding.
-                vStarted = false;
-                Init(vApp);
+                    foreach (FileSystemWatcher lWatcher in vWatchers.Values)
+                    {
+                        lWatcher.Dispose();
+                    }
+
+                    vWatchers.Clear();
+
+                    // The old web.config watcher is disposed because Init creates a new one when
+                    // autorefresh is still on.
+                    WebConfigWatcher.Dispose();
+                    WebConfigWatcher = null;
+                    vConfigItems.Clear();
+
+                    // Must be cleared before Init, otherwise the guard at the top of Init returns
+                    // without rebuilding.
+                    vStarted = false;
+                    Init(vApp);
+                }
+                else
+                {
+                    // After a reload the old watcher is disposed, and Init has already enabled the
+                    // new one.
+                    WebConfigWatcher.EnableRaisingEvents = true;
+                }
             }
-
-            // This runs on the watcher that was just disposed when a reload happened. The new
-            // watcher was already enabled by Init.
-            WebConfigWatcher.EnableRaisingEvents = true;
         }
 
         private void Watcher_Changed(object sender, FileSystemEventArgs e)
@@ -256,26 +271,43 @@ namespace WebsiteHandler
             FileSystemWatcher lWatcher = (FileSystemWatcher)sender;
             string lKeyPath = lWatcher.Path;
 
-            // Events are paused during the rebuild so that writing the sprite does not re-enter
-            // this handler.
-            lWatcher.EnableRaisingEvents = false;
-            
-            if (vConfigItems.ContainsKey(lKeyPath))
+            lock (vRebuildLock)
             {
-                // An event for the sprite file itself is ignored, so a sprite written inside its
-                // own source folder does not cause an endless rebuild.
-                if (e.FullPath != vConfigItems[lKeyPath].OutputImagePath)
+                // An event that waited while a reload disposed this watcher is ignored.
+                if (!vWatchers.ContainsValue(lWatcher))
                 {
-                    lOneImage = new OneImage();
-                    lOneImage.ImageDirectory = vConfigItems[lKeyPath].ImageDirectory;
-                    lOneImage.OutputImagePath = vConfigItems[lKeyPath].OutputImagePath;
-                    lOneImage.OutputCssPath = vConfigItems[lKeyPath].OutputCssPath;
-                    lOneImage.OutputImageWebPath = vConfigItems[lKeyPath].OutputImageWebPath;
-                    lOneImage.Combine();
+                    return;
                 }
-            }
 
-            lWatcher.EnableRaisingEvents = true;
+                // Events are paused during the rebuild so that writing the sprite does not re-enter
+                // this handler.
+                lWatcher.EnableRaisingEvents = false;
+
+                if (vConfigItems.ContainsKey(lKeyPath))
+                {
+                    // An event for the sprite file itself is ignored, so a sprite written inside its
+                    // own source folder does not cause an endless rebuild.
+                    if (e.FullPath != vConfigItems[lKeyPath].OutputImagePath)
+                    {
+                        lOneImage = new OneImage();
+                        lOneImage.ImageDirectory = vConfigItems[lKeyPath].ImageDirectory;
+                        lOneImage.OutputImagePath = vConfigItems[lKeyPath].OutputImagePath;
+                        lOneImage.OutputCssPath = vConfigItems[lKeyPath].OutputCssPath;
+                        lOneImage.OutputImageWebPath = vConfigItems[lKeyPath].OutputImageWebPath;
+                        try
+                        {
+                            lOneImage.Combine();
+                        }
+                        catch
+                        {
+                            // A rebuild that fails, say on an image that cannot be read, keeps the
+                            // last sprite; the folder's next event rebuilds again.
+                        }
+                    }
+                }
+
+                lWatcher.EnableRaisingEvents = true;
+            }
         }
     }
 }
