@@ -191,7 +191,6 @@ namespace WebsiteHandler
             int lX = 0, lY = 0, lWidth = 0;
             FileStream lFileStream = null;
             StreamWriter lWriter = null;
-            StreamReader lReader = null;
             string lOutputCSS = string.Empty;
             
             vCanvasWidth = 0;
@@ -305,13 +304,6 @@ namespace WebsiteHandler
                     lWriter = null;
                 }
 
-                if (lReader != null)
-                {
-                    lReader.Close();
-                    lReader.Dispose();
-                    lReader = null;
-                }
-
                 if (lFileStream != null)
                 {
                     lFileStream.Close();
@@ -331,10 +323,9 @@ namespace WebsiteHandler
         {
             string[] lStrArr;
             string lState;
-            string lFileName = _Image.FileName;
             
             // Only the text before the first dot is checked for the "_over" suffix.
-            lStrArr = lFileName.Split('.');
+            lStrArr = _Image.FileName.Split('.');
             lState = string.Empty;
             if (lStrArr[0].EndsWith("_over"))
             {
@@ -499,8 +490,7 @@ namespace WebsiteHandler
                 lFileStream = new FileStream(_FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 lReader = new BinaryReader(lFileStream);
 
-                // int.Parse of the length fails for files larger than the int range.
-                lReader.Read(lBytes, 0, int.Parse(lFi.Length.ToString()));
+                lReader.Read(lBytes, 0, lBytes.Length);
                 
                 lStream = new MemoryStream(lBytes, 0, lBytes.Length);
                 lImage = Image.FromStream(lStream);
