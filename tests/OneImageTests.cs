@@ -11,7 +11,7 @@ using Xunit;
 namespace WebsiteHandler.Tests
 {
     /// <summary>
-    /// Jobs J1 to J5: images are made at run time in a temporary folder whose path holds a dot.
+    /// Images are made at run time in a temporary folder whose path holds a dot.
     /// </summary>
     public class OneImageTests
     {
